@@ -7,15 +7,11 @@ using System.Web.Profile;
 // Required for User Controls and Modules
 using DotNetNuke;
 using DotNetNuke.Common;
-using DotNetNuke.Common.Lists;
-using DotNetNuke.Services.Localization;
 using DotNetNuke.Services.Exceptions;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
 using DotNetNuke.Entities.Tabs;
-using DotNetNuke.Entities.Users;
 using DotNetNuke.Security;
-using DotNetNuke.Security.Permissions;
 
 public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IActionable
 {
