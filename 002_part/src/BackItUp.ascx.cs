@@ -149,6 +149,10 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
         string[] mydata = BackItUp.BackItUp.getConfig();
         string archiveFileName = mydata[0].ToString();
         string destinationPath = mydata[6].ToString();
+        if (archiveFileName == "")
+            archiveFileName = "DNNBACKUP_" + DateTime.Now.Year + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
+        if (destinationPath == "")
+            destinationPath = "Portals\\0";
         destinationPath = destinationPath.Replace("\\", "/");
         destinationPath = "~/" + destinationPath;
         destinationPath = destinationPath + "/";
