@@ -70,4 +70,5 @@ for i in $(seq 120); do
     sleep 1
 done
 echo "The site did not answer; logs in $RUN_DIR" >&2
+tail -n 20 "$RUN_DIR"/*.log >&2
 exit 1
