@@ -96,7 +96,7 @@ public class Site : IDisposable
         return response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
     }
 
-    // The run-now page, asked again while the site restarts, until the run's outcome is succeeded.
+    // The run-now page, asked again (a failed login holds the connection pool back a few seconds) until the run's outcome is succeeded.
     public string RunSchedule(bool succeeded)
     {
         for (int i = 0; i < 60; i++, Thread.Sleep(500))
