@@ -165,6 +165,10 @@ public class SiteTests : IClassFixture<Site>
             bool custom = settings.Length > 0;
             string bak = custom ? "db.bak" : "DatabaseBackup.bak", archive = custom ? "Portals/0/b/site.zip" : TodaysArchive;
             site.Reset(settings);
+            // A larger archive of the same name from before, an earlier day's archive and a file that can't be read.
+            File.WriteAllBytes(Path.Combine(site.Root, archive), new byte[1 << 22]);
+            File.WriteAllBytes(Path.Combine(site.Root, "Portals/0/DNNBACKUP_2020101.zip"), new byte[1]);
+            File.CreateSymbolicLink(Path.Combine(site.Root, "Portals/0/gone.txt"), "missing");
             string html = ExecuteBackup();
             Assert.Contains("name=\"Module$btnReturn\"", html);
             Assert.DoesNotContain("DNNBackItUp Console", html);
@@ -174,6 +178,11 @@ public class SiteTests : IClassFixture<Site>
 
             using ZipFile zip = new ZipFile(new MemoryStream(bytes)) { Password = custom ? "secret" : null };
             Assert.NotNull(zip.GetEntry("web.config"));
+            foreach (string left in new[] { archive, "Portals/0/DNNBACKUP_2020101.zip", "Portals/0/gone.txt" })
+                Assert.Null(zip.GetEntry(left));
+            string log = File.ReadAllText(Path.Combine(site.Root, "App_Data/Exceptions.log"));
+            Assert.Contains("gone.txt", log);
+            Assert.DoesNotContain(Path.GetFileName(archive), log);
             Assert.Equal(custom, zip.GetEntry(bak).IsCrypted);
             MemoryStream database = new MemoryStream();
             zip.GetInputStream(zip.GetEntry(bak)).CopyTo(database);

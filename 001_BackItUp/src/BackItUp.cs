@@ -214,7 +214,7 @@ namespace BackItUp
 
         public void zipFolder(string basePath, string fileName, bool deleteAfter)
         {
-            zipFolder(basePath, fileName, 9, "%%NOPASSWORD%%", false); //default to max zip and no password
+            zipFolder(basePath, fileName, 9, "%%NOPASSWORD%%", deleteAfter); //default to max zip and no password
         }
 
 
@@ -223,7 +223,7 @@ namespace BackItUp
         {
             string zipFileName = fileName;
 
-            ZipOutputStream s = new ZipOutputStream(File.OpenWrite(zipFileName));
+            ZipOutputStream s = new ZipOutputStream(File.Create(zipFileName));
             s.SetLevel(compressionLevel);
 
             if (passWord != "%%NOPASSWORD%%")
@@ -235,13 +235,16 @@ namespace BackItUp
             foreach (string file in _Files)
             {
                 string filename = file;
+                //leaves out the archive being written and the earlier backup archives, else each archive holds those before it
+                if (Path.GetFullPath(filename) == Path.GetFullPath(zipFileName) || (Path.GetFileName(filename).StartsWith("DNNBACKUP_") && filename.EndsWith(".zip")))
+                    continue;
                 string entryName = Path.GetFullPath(filename).Replace(basePath, ""); // Removes drive from name and fixes slash direction
                 ZipEntry entry = new ZipEntry(entryName);
                 entry.CompressionMethod = CompressionMethod.Deflated;
-                s.PutNextEntry(entry);
                 try
                 {  //improves handling of subfolders by adding a try block and logging error on exception, then allowing the loop to continue to next file.
                     FileStream fs = File.OpenRead(filename);
+                    s.PutNextEntry(entry);
                     byte[] buffer = new byte[1024];
                     int sourceBytes;
                     while ((sourceBytes = fs.Read(buffer, 0, buffer.Length)) > 0)
@@ -253,6 +256,7 @@ namespace BackItUp
                 catch (Exception ex)
                 {
                     writeException(ex.Message.ToString() + Environment.NewLine);
+                    Exceptions.LogException(ex);
                 }
             }
             s.CloseEntry();
