@@ -135,7 +135,7 @@ public class SiteTests : IClassFixture<Site>
             Assert.Contains(shown, html);
         site.Reset();
         html = site.Get("Default.aspx");
-        foreach (string shown in new[] { @"Path:  </b>Portals\0<", "Name:  </b>DatabaseBackup.bak", "Name:  </b>DNNBACKUP_", "9 (default)", "False (default)", "No Password Set (default)" })
+        foreach (string shown in new[] { @"Path:  </b>Portals\0<", "Name:  </b>DatabaseBackup.bak", "Name:  </b>" + Path.GetFileName(TodaysArchive) + "<", "9 (default)", "False (default)", "No Password Set (default)" })
             Assert.Contains(shown, html);
     }
 

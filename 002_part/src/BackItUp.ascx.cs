@@ -39,10 +39,7 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
             {
                 //set Archive file name w DateStamp
                 DateTime _theDate = DateTime.Now;
-                string theDate = _theDate.ToLongDateString();
-                DateTime _currentTime = DateTime.Now;
-                string theTime = _currentTime.ToLongTimeString();
-                string fileSuffix = theDate + theTime;
+                string fileSuffix = _theDate.Year + _theDate.Month.ToString() + _theDate.Day.ToString();
                 //end Archive filename w DateStamp
 
                 //get defined preferences
@@ -138,7 +135,8 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
         }
         catch (Exception exc) //Module failed to load
         {
-            ltlProcessMessage.Text = exc.StackTrace.ToString();
+            ltlProcessMessage.Text = exc.ToString();
+            Exceptions.LogException(exc);
         }
     }
 
