@@ -17,15 +17,15 @@ if [ "${1:-}" = stop ]; then
     exit 0
 fi
 
-dotnet build -c Release -nologo -v q 002_part/DNNBackItUp.csproj
+dotnet build -c Release -nologo -v q DesktopModules/DNNBackItUp/DNNBackItUp.csproj
 dotnet build -c Release -nologo -v q stubs/SqlServer/SqlServer.csproj
 
 mkdir -p "$SITE/bin" "$SITE/DesktopModules/DNNBackItUp" "$SITE/Portals/0" "$RUN_DIR/data"
 cp stubs/Website/*.aspx "$SITE/"
 sed "s/127.0.0.1,14330/127.0.0.1,$SQL_PORT/" stubs/Website/web.config > "$SITE/web.config"
-cp 002_part/src/*.ascx "$SITE/DesktopModules/DNNBackItUp/"
-cp 002_part/bin/Release/net48/*.dll "$SITE/bin/"
-[ -e "$SITE/DNNBackItUp.config" ] || cp 001_BackItUp/src/DNNBackItUp.config "$SITE/"
+cp DesktopModules/DNNBackItUp/*.ascx "$SITE/DesktopModules/DNNBackItUp/"
+cp DesktopModules/DNNBackItUp/bin/Release/net48/*.dll "$SITE/bin/"
+[ -e "$SITE/DNNBackItUp.config" ] || cp BackItUp/DNNBackItUp.config "$SITE/"
 [ -e "$RUN_DIR/data/dnn.mdf" ] || head -c 65536 /dev/urandom > "$RUN_DIR/data/dnn.mdf"
 
 cat > "$RUN_DIR/nginx.conf" <<CONF

@@ -67,7 +67,7 @@ public class Site : IDisposable
     // The shipped settings file with the given name, value pairs, and an empty Portals/0/b.
     public void Reset(params string[] settings)
     {
-        XDocument config = XDocument.Load(Path.Combine(Repo, "001_BackItUp/src/DNNBackItUp.config"));
+        XDocument config = XDocument.Load(Path.Combine(Repo, "BackItUp/DNNBackItUp.config"));
         for (int i = 0; i < settings.Length; i += 2)
             config.Descendants("add").Single(add => (string)add.Attribute("name") == settings[i]).SetAttributeValue("value", settings[i + 1]);
         config.Save(Path.Combine(Root, "DNNBackItUp.config"));
