@@ -36,8 +36,8 @@ namespace BackItUp
             foreach (XmlNode node in nodeList)
             {
                 //Save Name of Node and Node Value
-                String nodeName = node.Attributes["name"].Value.ToString();
-                String nodeVal = node.Attributes["value"].Value.ToString();
+                String nodeName = node.Attributes["name"].Value;
+                String nodeVal = node.Attributes["value"].Value;
 
                 //Assign values to corresponding variables
                 if (nodeName == "ArchiveName")
@@ -76,8 +76,8 @@ namespace BackItUp
             foreach (XmlNode node in nodeList)
             {
                 //Save Name of Node and Node Value
-                String nodeName = node.Attributes["name"].Value.ToString();
-                String nodeVal = node.Attributes["value"].Value.ToString();
+                String nodeName = node.Attributes["name"].Value;
+                String nodeVal = node.Attributes["value"].Value;
 
                 //Assign values to corresponding variables
                 if (nodeName == "ArchiveName")
@@ -133,20 +133,19 @@ namespace BackItUp
                 if (bakName == "")
                     bakName = "DatabaseBackup";
 
-                String targetDir, build, dbFile;
+                String bakPath, backupStatement;
 
-                build = DateTime.Now.Year + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
                 //Create Path
-                targetDir = HttpRuntime.AppDomainAppPath + "\\" + bakName + ".bak";
+                bakPath = HttpRuntime.AppDomainAppPath + "\\" + bakName + ".bak";
 
-                //Create Bakcup Statement
-                dbFile = "backup database @dbName To DISK=@diskPath";
+                //Create Backup Statement
+                backupStatement = "backup database @dbName To DISK=@diskPath";
 
                 //Prepare Sql to run Backup
-                using (SqlCommand cmd = new SqlCommand(dbFile, sqlConn))
+                using (SqlCommand cmd = new SqlCommand(backupStatement, sqlConn))
                 {
                     cmd.Parameters.AddWithValue("@dbName", dbName());
-                    cmd.Parameters.AddWithValue("@diskPath", targetDir);
+                    cmd.Parameters.AddWithValue("@diskPath", bakPath);
 
                     //Open Connection
                     sqlConn.Open();
@@ -221,46 +220,43 @@ namespace BackItUp
 
         public void zipFolder(string basePath, string fileName, int compressionLevel, string passWord, bool deleteAfter)
         {
-            string zipFileName = fileName;
-
-            ZipOutputStream s = new ZipOutputStream(File.Create(zipFileName));
-            s.SetLevel(compressionLevel);
+            ZipOutputStream zipStream = new ZipOutputStream(File.Create(fileName));
+            zipStream.SetLevel(compressionLevel);
 
             if (passWord != "%%NOPASSWORD%%")
-                s.Password = passWord;
+                zipStream.Password = passWord;
 
             buildList(basePath, 0); //populate the global _Files ArrayList
 
 
             foreach (string file in _Files)
             {
-                string filename = file;
                 //leaves out the archive being written and the earlier backup archives, else each archive holds those before it
-                if (Path.GetFullPath(filename) == Path.GetFullPath(zipFileName) || (Path.GetFileName(filename).StartsWith("DNNBACKUP_") && filename.EndsWith(".zip")))
+                if (Path.GetFullPath(file) == Path.GetFullPath(fileName) || (Path.GetFileName(file).StartsWith("DNNBACKUP_") && file.EndsWith(".zip")))
                     continue;
-                string entryName = Path.GetFullPath(filename).Replace(basePath, ""); // Removes drive from name and fixes slash direction
+                string entryName = Path.GetFullPath(file).Replace(basePath, ""); // Removes drive from name and fixes slash direction
                 ZipEntry entry = new ZipEntry(entryName);
                 entry.CompressionMethod = CompressionMethod.Deflated;
                 try
                 {  //improves handling of subfolders by adding a try block and logging error on exception, then allowing the loop to continue to next file.
-                    FileStream fs = File.OpenRead(filename);
-                    s.PutNextEntry(entry);
+                    FileStream fs = File.OpenRead(file);
+                    zipStream.PutNextEntry(entry);
                     byte[] buffer = new byte[1024];
                     int sourceBytes;
                     while ((sourceBytes = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        s.Write(buffer, 0, sourceBytes);
+                        zipStream.Write(buffer, 0, sourceBytes);
                     }
                     fs.Close();
                 }
                 catch (Exception ex)
                 {
-                    writeException(ex.Message.ToString() + Environment.NewLine);
+                    writeException(ex.Message + Environment.NewLine);
                     Exceptions.LogException(ex);
                 }
             }
-            s.CloseEntry();
-            s.Close();
+            zipStream.CloseEntry();
+            zipStream.Close();
             if (deleteAfter)
             {
                 Directory.Delete(basePath, true);
@@ -308,23 +304,15 @@ namespace BackItUp
             string arcName = getConfig().GetValue(0).ToString();
 
 
-            string tempBuild, appPath, targetFile;
-
-            DateTime todaysDate = DateTime.Now;
-
-            string stringDate = todaysDate.ToLongDateString() + " " + DateTime.Now.ToLongTimeString();
+            string dateStamp, appPath, targetFile;
 
             //Start DB Backup Phase
             backupDB();
 
             //Start Config + zip Phase
-            DateTime date1 = DateTime.Now;
-
-            //temporary for file rename, each call of the api
+            //date stamp for the archive name, each day's call
             //will execute a new filename
-            int temp = date1.Year;
-
-            tempBuild = temp.ToString() + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
+            dateStamp = DateTime.Now.Year + DateTime.Now.Month.ToString() + DateTime.Now.Day.ToString();
 
             //setup path and file to execute backup
             appPath = HttpRuntime.AppDomainAppPath;
@@ -333,21 +321,21 @@ namespace BackItUp
 
             if (arcName == "")
             {
-                String targFile = getConfig().GetValue(6).ToString();
+                String targetFolder = getConfig().GetValue(6).ToString();
 
-                if (targFile == "")
-                    targetFile = HttpRuntime.AppDomainAppPath + "Portals\\0\\DNNBACKUP_" + tempBuild + ".zip";
+                if (targetFolder == "")
+                    targetFile = HttpRuntime.AppDomainAppPath + "Portals\\0\\DNNBACKUP_" + dateStamp + ".zip";
                 else
-                    targetFile = HttpRuntime.AppDomainAppPath + targFile + "\\DNNBACKUP_" + tempBuild + ".zip";
+                    targetFile = HttpRuntime.AppDomainAppPath + targetFolder + "\\DNNBACKUP_" + dateStamp + ".zip";
             }
             else
             {
-                String targFile = getConfig().GetValue(6).ToString();
+                String targetFolder = getConfig().GetValue(6).ToString();
 
-                if (targFile == "")
+                if (targetFolder == "")
                     targetFile = HttpRuntime.AppDomainAppPath + "Portals\\0\\" + arcName + ".zip";
                 else
-                    targetFile = HttpRuntime.AppDomainAppPath + targFile + "\\" + arcName + ".zip";
+                    targetFile = HttpRuntime.AppDomainAppPath + targetFolder + "\\" + arcName + ".zip";
             }
 
             //Execute Backup
@@ -365,22 +353,22 @@ namespace BackItUp
 
         public void cleanExcAndBak()
         {
-            //preset build url strings for better readability.
-            String excReplace, bakReplace, FundReplace;
+            //preset the file paths for better readability.
+            String excPath, bakPath, defaultBakPath;
 
-            excReplace = HttpRuntime.AppDomainAppPath + @"\exceptionReport.txt";
+            excPath = HttpRuntime.AppDomainAppPath + @"\exceptionReport.txt";
 
-            bakReplace = HttpRuntime.AppDomainAppPath + getConfig().GetValue(1).ToString() + ".bak";
+            bakPath = HttpRuntime.AppDomainAppPath + getConfig().GetValue(1).ToString() + ".bak";
 
-            FundReplace = HttpRuntime.AppDomainAppPath + @"\DatabaseBackup.bak";
+            defaultBakPath = HttpRuntime.AppDomainAppPath + @"\DatabaseBackup.bak";
 
             //Delete Exception Report, regardless if it exists or not.
-            File.Delete(excReplace);
+            File.Delete(excPath);
 
 
             try
             {
-                File.Delete(bakReplace);
+                File.Delete(bakPath);
             }
             //Just Proceed
             catch { }
@@ -388,7 +376,7 @@ namespace BackItUp
             //delete default backupDB file, if exists.
             try
             {
-                File.Delete(FundReplace);
+                File.Delete(defaultBakPath);
             }
             //Just Proceed
             catch { }
