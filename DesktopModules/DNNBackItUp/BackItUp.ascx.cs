@@ -38,8 +38,8 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
             if (!Page.IsPostBack)
             {
                 //set Archive file name w DateStamp
-                DateTime _theDate = DateTime.Now;
-                string fileSuffix = _theDate.Year + _theDate.Month.ToString() + _theDate.Day.ToString();
+                DateTime theDate = DateTime.Now;
+                string fileSuffix = theDate.Year + theDate.Month.ToString() + theDate.Day.ToString();
                 //end Archive filename w DateStamp
 
                 //get defined preferences
@@ -47,7 +47,7 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
 
                 string archiveFileName = mydata[0].ToString();
                 string databaseName = mydata[1].ToString();
-                string modPassword = mydata[2].ToString();
+                string passwordBool = mydata[2].ToString();
                 string filePassword = mydata[3].ToString();
                 string compressionLevel = mydata[4].ToString();
                 string lastBackUpDate = mydata[5].ToString();
@@ -64,7 +64,7 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
                 }
                 else
                 {
-                    ltlMessage.Text += "&nbsp;&nbsp;&nbsp; <b>BackUp Destination Path:  </b>" + destinationPath; ;
+                    ltlMessage.Text += "&nbsp;&nbsp;&nbsp; <b>BackUp Destination Path:  </b>" + destinationPath;
                 }
                 ltlMessage.Text += "<br />";
                 if (databaseName == "")
@@ -94,7 +94,7 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
                     ltlMessage.Text += "&nbsp;&nbsp;&nbsp; <b>Archive Compression Level:  </b>" + compressionLevel;
                 }
                 ltlMessage.Text += "<br />";
-                if (modPassword == "")
+                if (passwordBool == "")
                 {
                     ltlMessage.Text += "&nbsp;&nbsp;&nbsp; <b>Archive Password Protection Enabled:  </b>False (default)";
                 }
@@ -104,7 +104,7 @@ public partial class DesktopModules_DNNBackItUp_BackItUp : PortalModuleBase, IAc
                 }
                 else
                 {
-                    ltlMessage.Text += "&nbsp;&nbsp;&nbsp; <b>Archive Password Protection Enabled:  </b>" + modPassword;
+                    ltlMessage.Text += "&nbsp;&nbsp;&nbsp; <b>Archive Password Protection Enabled:  </b>" + passwordBool;
                 }
 
                 ltlMessage.Text += "<br />";

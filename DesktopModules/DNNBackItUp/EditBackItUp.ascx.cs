@@ -39,7 +39,7 @@ public partial class DesktopModules_DNNBackItUp_EditBackItUp : PortalModuleBase
             string[] mydata = BackItUp.BackItUp.getConfig();
             string archiveFileName = mydata[0].ToString();
             string databaseName = mydata[1].ToString();
-            string modPassword = mydata[2].ToString();
+            string passwordBool = mydata[2].ToString();
             string filePassword = mydata[3].ToString();
             string compressionLevel = mydata[4].ToString();
             string lastBackUpDate = mydata[5].ToString();
@@ -52,7 +52,7 @@ public partial class DesktopModules_DNNBackItUp_EditBackItUp : PortalModuleBase
             txtPassword.Text = filePassword;
             ddCompression.SelectedValue = compressionLevel;
             bool passProtect;
-            bool.TryParse(modPassword, out passProtect);
+            bool.TryParse(passwordBool, out passProtect);
             chbPassProtect.Checked = passProtect;
 
         }
@@ -67,7 +67,7 @@ public partial class DesktopModules_DNNBackItUp_EditBackItUp : PortalModuleBase
     {
         //instantiates method to set the Modulesettings 
         BackItUp.BackItUp bi = new BackItUp.BackItUp();
-        bi.setConfig(txtArchiveName.Text, txtDBName.Text, chbPassProtect.Checked.ToString(), txtPassword.Text, ddCompression.SelectedValue.ToString(), BackItUp.BackItUp.getConfig().GetValue(5).ToString(), txtDestPath.Text);
+        bi.setConfig(txtArchiveName.Text, txtDBName.Text, chbPassProtect.Checked.ToString(), txtPassword.Text, ddCompression.SelectedValue, BackItUp.BackItUp.getConfig().GetValue(5).ToString(), txtDestPath.Text);
         Response.Redirect(DotNetNuke.Common.Globals.NavigateURL(PortalSettings.ActiveTab.TabID, ""));
     }
 }
