@@ -220,11 +220,11 @@ namespace BackItUp
 
         public void zipFolder(string basePath, string fileName, int compressionLevel, string passWord, bool deleteAfter)
         {
-            ZipOutputStream zipStream = new ZipOutputStream(File.Create(fileName));
-            zipStream.SetLevel(compressionLevel);
+            ZipOutputStream s = new ZipOutputStream(File.Create(fileName));
+            s.SetLevel(compressionLevel);
 
             if (passWord != "%%NOPASSWORD%%")
-                zipStream.Password = passWord;
+                s.Password = passWord;
 
             buildList(basePath, 0); //populate the global _Files ArrayList
 
@@ -240,12 +240,12 @@ namespace BackItUp
                 try
                 {  //improves handling of subfolders by adding a try block and logging error on exception, then allowing the loop to continue to next file.
                     FileStream fs = File.OpenRead(file);
-                    zipStream.PutNextEntry(entry);
+                    s.PutNextEntry(entry);
                     byte[] buffer = new byte[1024];
                     int sourceBytes;
                     while ((sourceBytes = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        zipStream.Write(buffer, 0, sourceBytes);
+                        s.Write(buffer, 0, sourceBytes);
                     }
                     fs.Close();
                 }
@@ -255,8 +255,8 @@ namespace BackItUp
                     Exceptions.LogException(ex);
                 }
             }
-            zipStream.CloseEntry();
-            zipStream.Close();
+            s.CloseEntry();
+            s.Close();
             if (deleteAfter)
             {
                 Directory.Delete(basePath, true);
